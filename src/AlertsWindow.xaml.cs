@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -14,15 +15,28 @@ namespace OceanMonitor2;
 /// One display row per notification, already formatted for the alert list template, so the template
 /// binds only strings, a brush and a visibility.
 /// </summary>
-public class AlertRow
+public class AlertRow : INotifyPropertyChanged
 {
+    private Brush _borderColor = Brushes.Gray;
+    private Visibility _readButtonVisibility;
+    // MarkRead_Click changes a shown row in place, so these two tell the template.
+    public event PropertyChangedEventHandler? PropertyChanged;
+
     public int Id { get; set; }
     public string Message { get; set; } = "";
     public string DeviceName { get; set; } = "";
     public string TempThreshold { get; set; } = "";
     public string TimeText { get; set; } = "";
-    public Brush BorderColor { get; set; } = Brushes.Gray;
-    public Visibility ReadButtonVisibility { get; set; }
+    public Brush BorderColor
+    {
+        get => _borderColor;
+        set { _borderColor = value; PropertyChanged?.Invoke(this, new(nameof(BorderColor))); }
+    }
+    public Visibility ReadButtonVisibility
+    {
+        get => _readButtonVisibility;
+        set { _readButtonVisibility = value; PropertyChanged?.Invoke(this, new(nameof(ReadButtonVisibility))); }
+    }
 }
 
 public partial class AlertsWindow : UserControl

@@ -34,6 +34,16 @@ using OceanMonitor2.Services;
 
 namespace OceanMonitor2
 {
+    /// <summary>
+    /// One line of the dashboard's system log; Color is the brush the log template binds.
+    /// </summary>
+    public class LogEntry
+    {
+        public string Time { get; set; } = "";
+        public string Message { get; set; } = "";
+        public Brush Color { get; set; } = Brushes.Gray;
+    }
+
     public partial class DashboardWindow : UserControl
     {
         private readonly ApiService _api;

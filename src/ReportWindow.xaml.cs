@@ -18,6 +18,29 @@ using OceanMonitor2.Services;
 
 namespace OceanMonitor2
 {
+    /// <summary>
+    /// One report card: the texts, chart and brush the template binds, and the raw samples and
+    /// statistics the print path draws from.
+    /// </summary>
+    public class DayReport
+    {
+        public string DateTitle { get; set; } = "";
+        public string SampleCountText { get; set; } = "";
+        public string SpreadText { get; set; } = "";
+        public ISeries[] Series { get; set; } = Array.Empty<ISeries>();
+        public Axis[] XAxes { get; set; } = Array.Empty<Axis>();
+        public Axis[] YAxes { get; set; } = Array.Empty<Axis>();
+        public string MinText { get; set; } = "";
+        public string AvgText { get; set; } = "";
+        public string MaxText { get; set; } = "";
+        public string StatusEvalText { get; set; } = "";
+        public Brush StatusEvalBrush { get; set; } = Brushes.Gray;
+        public System.Collections.Generic.List<(DateTime time, double value)> RawPoints { get; set; } = new();
+        public double MinVal { get; set; }
+        public double MaxVal { get; set; }
+        public double AvgVal { get; set; }
+    }
+
     public partial class ReportWindow : UserControl
     {
         private readonly ApiService _api;

@@ -18,5 +18,6 @@ internal static class TestSetup
         string dir = Directory.CreateTempSubdirectory("oceanmonitor-tests-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         Environment.SetEnvironmentVariable("APPDATA", dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dir, true);
     }
 }

@@ -47,6 +47,8 @@ public partial class AlertsWindow : UserControl
     /// refilled in place rather than replaced.
     /// </summary>
     public ObservableCollection<AlertRow> Alerts { get; set; } = [];
+    // Counts the loads started; a load that sees a newer one stops, so only the newest fills Alerts.
+    private int _lastLoad;
 
     public AlertsWindow(ApiService api)
     {
@@ -121,7 +123,9 @@ public partial class AlertsWindow : UserControl
             if (DateFilter.SelectedDate.HasValue)
                 dateStr = DateFilter.SelectedDate.Value.ToString("yyyy-MM-dd");
 
+            int load = ++_lastLoad;
             var res = await _api.GetNotificationsAsync(selectedDevId, dateStr);
+            if (load != _lastLoad) return;
 
             // An empty response leaves the current rows on screen; clearing happens only once
             // there is a document to read.
@@ -141,9 +145,8 @@ public partial class AlertsWindow : UserControl
                 // including JSON null, becomes null instead of throwing.
                 var temp = n.TryGetProperty("temperature", out var tv) && tv.ValueKind == JsonValueKind.Number ? (double?)tv.GetDouble() : null;
                 var thr = n.TryGetProperty("threshold", out var thv) && thv.ValueKind == JsonValueKind.Number ? (double?)thv.GetDouble() : null;
-                // Any missing required field or unparsable date throws here and ends the loop.
-                // Rows added before the failure stay in the list, and the count label is not
-                // updated.
+                // Any missing required field or unparsable date throws here and ends the loop;
+                // the catch below then empties the list and its count.
                 var date = DateTime.Parse(n.GetProperty("created_at").GetString()!);
 
                 Alerts.Add(new AlertRow
@@ -159,7 +162,7 @@ public partial class AlertsWindow : UserControl
             }
             CountLabel.Text = $"{unread} alert(s)";
         }
-        catch { }
+        catch { Alerts.Clear(); CountLabel.Text = "0 alert(s)"; }
     }
 
     /// <summary>
@@ -175,12 +178,17 @@ public partial class AlertsWindow : UserControl
                 row.ReadButtonVisibility = Visibility.Collapsed;
                 row.BorderColor = new SolidColorBrush(Color.FromRgb(51, 65, 85));
             }
-            catch { }
+            catch { ShowMarkFailed(); }
         }
     }
 
     /// <summary>
     /// Reloads from the server after marking all read, so every row picks up its new state.
     /// </summary>
-    private async void MarkAll_Click(object sender, RoutedEventArgs e) { try { await _api.MarkAllNotificationsReadAsync(); await LoadAlerts(); } catch { } }
+    private async void MarkAll_Click(object sender, RoutedEventArgs e) { try { await _api.MarkAllNotificationsReadAsync(); await LoadAlerts(); } catch { ShowMarkFailed(); } }
+
+    // A failed mark leaves the alerts unread on the server, so the user is told rather than left
+    // to think they were marked.
+    private static void ShowMarkFailed() =>
+        MessageBox.Show("Please check your internet connection.", "Connection", MessageBoxButton.OK, MessageBoxImage.Warning);
 }

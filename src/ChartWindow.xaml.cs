@@ -19,6 +19,9 @@ namespace OceanMonitor2
         private readonly ApiService _api;
         private readonly string _deviceId;
         private readonly string _deviceName;
+        // Counts the loads started; a load that sees a newer one stops, so only the newest sets
+        // the chart.
+        private int _lastLoad;
 
         public ChartWindow(ApiService api, string deviceId, string deviceName)
         {
@@ -59,7 +62,7 @@ namespace OceanMonitor2
 
         private void Refresh_Click(object sender, RoutedEventArgs e)
         {
-            // The task is discarded, so several refreshes can overlap. Whichever load finishes
+            // The task is discarded, so several refreshes can overlap. Only the load started
             // last sets the chart and labels.
             _ = LoadChart();
         }
@@ -70,6 +73,7 @@ namespace OceanMonitor2
             // present.
             var selectedDate = DatePickerBox.SelectedDate ?? DateTime.Today;
             var dateStr = selectedDate.ToString("yyyy-MM-dd");
+            int load = ++_lastLoad;
 
             // The card title is set before the fetch, so it shows the chosen date even when the
             // load fails or finds no data.
@@ -78,6 +82,7 @@ namespace OceanMonitor2
             try
             {
                 var json = await _api.GetHistoryDayAsync(_deviceId, dateStr);
+                if (load != _lastLoad) return;
                 // A blank reply is treated as no data rather than handed to the JSON parser.
                 if (string.IsNullOrWhiteSpace(json))
                 {
@@ -97,7 +102,7 @@ namespace OceanMonitor2
                     {
                         // Each timestamp is parsed as a date string and converted to local time,
                         // so the "HH:mm" axis labels show local hours. A non-string element or an
-                        // unparsable date throws and ends the load early.
+                        // unparsable date throws and ends the load in the empty state.
                         timestamps.Add(DateTime.Parse(el.GetString()!).ToLocalTime());
                     }
                 }
@@ -218,12 +223,14 @@ namespace OceanMonitor2
             }
             catch
             {
+                // An unreadable reply must not leave the previous day's chart under this date.
+                ResetEmptyState();
             }
         }
 
         /// <summary>
         /// Clears the series and puts every summary label back to its placeholder. Both "no data"
-        /// paths in LoadChart use it.
+        /// paths in LoadChart and its failure path use it.
         /// </summary>
         private void ResetEmptyState()
         {

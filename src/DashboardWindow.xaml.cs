@@ -78,6 +78,10 @@ namespace OceanMonitor2
             // pending or failing.
             _clock.Tick += (_, _) => ClockLabel.Text = DateTime.Now.ToString("HH:mm:ss");
             _clock.Start();
+            // A page that replaces the dashboard unloads it; its timers stop with it, so a hidden
+            // dashboard does not keep polling, and start again if it is shown once more.
+            Unloaded += (_, _) => { _timer.Stop(); _clock.Stop(); };
+            Loaded += (_, _) => { _timer.Start(); _clock.Start(); };
         }
 
         private void ApplyTranslations()

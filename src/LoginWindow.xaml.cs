@@ -72,6 +72,9 @@ namespace OceanMonitor2
 
         private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
+            // Enter reaches here even while the button is disabled for a running sign-in or
+            // auto-login, so it must not start a second one.
+            if (!LoginButton.IsEnabled) return;
             ErrorText.Text = "";
             LoginButton.IsEnabled = false;
             LoginButton.Content = "CONNECTING...";

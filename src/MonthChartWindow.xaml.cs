@@ -20,6 +20,9 @@ namespace OceanMonitor2
         private readonly ApiService _api;
         private readonly string _deviceId;
         private readonly string _deviceName;
+        // Counts the loads started; a load that sees a newer one stops, so only the newest sets
+        // the chart.
+        private int _lastLoad;
 
         public MonthChartWindow(ApiService api, string deviceId, string deviceName)
         {
@@ -47,7 +50,7 @@ namespace OceanMonitor2
         }
 
         /// <summary>
-        /// Fire-and-forget: overlapping clicks can run loads concurrently, and whichever finishes
+        /// Fire-and-forget: overlapping clicks can run loads concurrently, and only the one started
         /// last sets the labels.
         /// </summary>
         private void Refresh_Click(object sender, RoutedEventArgs e) => _ = LoadChart();
@@ -65,7 +68,9 @@ namespace OceanMonitor2
             int totalDays = (endDate - startDate).Days + 1;
             RangeDaysText.Text = $"{totalDays} DAYS";
 
+            int load = ++_lastLoad;
             string json = await _api.GetHistoryRangeAsync(_deviceId, start, end);
+            if (load != _lastLoad) return;
             // An empty response clears every metric and the chart so no values from a previous
             // range remain on screen.
             if (string.IsNullOrWhiteSpace(json))
@@ -192,7 +197,8 @@ namespace OceanMonitor2
                     StabilityLabel.Foreground = new SolidColorBrush(Color.FromRgb(16, 185, 129));
                 }
             }
-            catch { /* Suppress parsing exceptions */ }
+            // An unreadable reply must not leave the previous range's chart and metrics on screen.
+            catch { ResetEmptyState(); }
         }
 
         /// <summary>

@@ -48,6 +48,8 @@ namespace OceanMonitor2
         private readonly string _deviceName;
 
         public ObservableCollection<DayReport> Days { get; set; } = new();
+        // Counts the loads started; a load that sees a newer one stops, so only the newest fills Days.
+        private int _lastLoad;
 
         public ReportWindow(ApiService api, string deviceId, string deviceName)
         {
@@ -75,6 +77,7 @@ namespace OceanMonitor2
 
         private async Task LoadReport()
         {
+            int load = ++_lastLoad;
             try
             {
                 var start = StartPicker.SelectedDate ?? DateTime.Today.AddDays(-30);
@@ -85,7 +88,7 @@ namespace OceanMonitor2
                 RangeDaysText.Text = $"{rangeDays} DAYS";
 
                 string? raw = await _api.GetReportAsync(_deviceId, start.ToString("yyyy-MM-dd"), end.ToString("yyyy-MM-dd"));
-                if (string.IsNullOrWhiteSpace(raw)) return;
+                if (load != _lastLoad || string.IsNullOrWhiteSpace(raw)) return;
 
                 using var doc = JsonDocument.Parse(raw);
                 var root = doc.RootElement;
@@ -232,6 +235,7 @@ namespace OceanMonitor2
                     // Yielding here lets the dispatcher lay out each card as it is added, so the
                     // list fills in step by step instead of all at once.
                     await Task.Delay(10);
+                    if (load != _lastLoad) return;
                 }
 
                 TotalDaysLabel.Text = Days.Count.ToString();
@@ -251,7 +255,11 @@ namespace OceanMonitor2
             }
             catch
             {
-                // Silent failure
+                // A reply that cannot be read leaves an empty report, not part of it beside the
+                // previous totals.
+                Days.Clear();
+                TotalDaysLabel.Text = "0"; TotalPointsLabel.Text = "0";
+                GlobalMinLabel.Text = GlobalAvgLabel.Text = GlobalMaxLabel.Text = "--";
             }
         }
 
